@@ -71,7 +71,8 @@ namespace Portal.Controllers
                 return RedirectToAction("Index", "Home");
             }
 
-            return SignOut();
+            // A signed-out user lands there too: signing out again would loop through the provider.
+            return RedirectToAction("Index", "Home");
         }
 
         [HttpGet]
