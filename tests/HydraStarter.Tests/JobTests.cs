@@ -19,14 +19,14 @@ namespace HydraStarter.Tests
         private readonly Process[] _processes = { Start("stubs/IdentityStub"), Start("src") };
 
         private static Process Start(string project) =>
-            Process.Start(new ProcessStartInfo("dotnet", "run --no-build --project " + project) { WorkingDirectory = Root });
+            Process.Start(new ProcessStartInfo("dotnet", "run --project " + project) { WorkingDirectory = Root });
 
         public Servers()
         {
             using var client = new HttpClient();
             foreach (var url in new[] { "https://localhost:5101", "https://localhost:5001" })
             {
-                for (var tries = 0; !client.GetAsync(url).ContinueWith(get => get.IsCompletedSuccessfully).Result && tries < 120; tries++)
+                for (var tries = 0; !client.GetAsync(url).ContinueWith(get => get.IsCompletedSuccessfully).Result && tries < 240; tries++)
                 {
                     Thread.Sleep(500);
                 }
