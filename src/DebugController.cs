@@ -70,7 +70,7 @@ namespace Portal.Controllers
             OrganizationCollectionResponse currentOrganization = await _graphServiceClient.Organization
                 .GetAsync();
             // Only the first page of memberships is returned here; no further pages are requested.
-            var gro = await _graphServiceClient.Me.MemberOf
+            var memberships = await _graphServiceClient.Me.MemberOf
                 .GetAsync();
             var organization = "";
             // Follows the next-page links from the first organization response and calls the
@@ -96,7 +96,7 @@ namespace Portal.Controllers
             "-------------------------------------------------------------------------------------\n" +
             $"Graph organization object:\n{JsonConvert.SerializeObject(currentOrganization, Formatting.Indented)}\n" +
             "-------------------------------------------------------------------------------------\n" +
-            $"WebAuthenticationHelper User object:\n{JsonConvert.SerializeObject(gro, Formatting.Indented)}\n" +
+            $"WebAuthenticationHelper User object:\n{JsonConvert.SerializeObject(memberships, Formatting.Indented)}\n" +
             "-------------------------------------------------------------------------------------\n" +
             $"Endpoint AAD instance: {_configuration["AzureAd:Instance"]}:\n" +
             $"Endpoint Graph instance: {_configuration["DownstreamApi:BaseUrl"]}:\n" +
