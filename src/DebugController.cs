@@ -27,8 +27,6 @@ namespace Portal.Controllers
     /// </summary>
     [AuthorizeForScopes(ScopeKeySection = "DownstreamApi:Scopes")]
     [Authorize]
-    [AuthorizeForScopes(ScopeKeySection = "DownstreamApi:Scopes")]
-    [Authorize]
     [Route("[controller]")]
     [ApiController]
     public class DebugController : ControllerBase
